@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using BepInEx.Logging;
 using R2API;
@@ -337,7 +338,7 @@ namespace Headshot
                 // Both prefabs are built from the same parsed data, so one parse serves both
                 // orientations.
                 logger.LogInfo($"[Headhunter] model assets built: {data.Triangles.Length / 3} triangles, " +
-                          $"{data.Positions.Length / 3} vertices, " +
+                          $"{data.Positions.Length} vertices, " +
                           $"pickup bounds {mesh.bounds.size} (euler {PickupEuler}), " +
                           $"hand bounds {_handMesh.bounds.size} (euler {HandEuler}), " +
                           $"material '{material.shader.name}'");
@@ -724,12 +725,11 @@ namespace Headshot
 
             // Each Color32 is four bytes in R, G, B, A order, so the buffer holds pixel count × 4
             // bytes. For a 512×512 image that is 1,048,576 bytes.
-            byte[] bytes = new byte[pixels.Length * 4];
-            Buffer.BlockCopy(pixels, 0, bytes, 0, bytes.Length);
+            byte[] bytes = MemoryMarshal.AsBytes(pixels.AsSpan()).ToArray();
             byte[] fixedBytes = HeadshotLogic.InvertRedChannel(bytes);
             // The result is copied back over the same pixel array and written to the texture. It
             // is not uploaded until the caller's Apply.
-            Buffer.BlockCopy(fixedBytes, 0, pixels, 0, bytes.Length);
+            MemoryMarshal.Cast<byte, Color32>(fixedBytes).CopyTo(pixels);
             texture.SetPixels32(pixels);
         }
     }
