@@ -454,6 +454,7 @@ namespace Headshot
         {
             try
             {
+                HeadshotHandDisplay.CleanUp();
                 StartCoroutine(AttachPistolWhenReady(body));
             }
             catch (Exception e)
