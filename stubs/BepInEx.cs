@@ -20,32 +20,24 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        // The loader would start the dependencies first; here they are not checked.
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -90,9 +82,11 @@ namespace BepInEx.Configuration
         private readonly Dictionary<string, string> _read = new Dictionary<string, string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
 
+        private readonly string _path;
+
         public ConfigFile(string configPath)
         {
-            ConfigFilePath = configPath;
+            _path = configPath;
             if (!File.Exists(configPath))
                 return;
             string section = string.Empty;
@@ -105,8 +99,6 @@ namespace BepInEx.Configuration
                     _read[section + "." + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
             }
         }
-
-        public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -131,7 +123,7 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
             var lines = new List<string>();
             string section = null;
             foreach (ConfigEntryBase entry in _entries)
@@ -147,7 +139,7 @@ namespace BepInEx.Configuration
                 lines.Add("# Default value: " + entry.Text(entry.DefaultValue));
                 lines.Add($"{entry.Key} = {entry.Text(entry.BoxedValue)}");
             }
-            File.WriteAllLines(ConfigFilePath, lines);
+            File.WriteAllLines(_path, lines);
         }
     }
 

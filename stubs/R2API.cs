@@ -43,12 +43,10 @@ namespace R2API
 
     public class ItemDisplayRuleDict
     {
+        // The mod hands in no rules: it attaches the pistol itself.
         public ItemDisplayRuleDict(params ItemDisplayRule[] defaultRules)
         {
-            DefaultRules = defaultRules;
         }
-
-        public ItemDisplayRule[] DefaultRules { get; }
     }
 
     public class CustomItem
@@ -72,11 +70,9 @@ namespace R2API
                 canRemove = canRemove,
                 hidden = hidden
             };
-            ItemDisplayRules = itemDisplayRules;
         }
 
         public ItemDef ItemDef { get; }
-        public ItemDisplayRuleDict ItemDisplayRules { get; }
     }
 
     public static class ItemAPI

@@ -47,8 +47,7 @@ namespace RoR2
     public enum DamageType
     {
         Generic = 0,
-        NonLethal = 1,
-        WeakPointHit = 2
+        WeakPointHit = 1
     }
 
     public class ItemDef

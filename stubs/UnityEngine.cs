@@ -29,7 +29,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name;
 
         public static void Destroy(Object obj)
         {
@@ -245,22 +244,17 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         private static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
         private static readonly List<KeyValuePair<MonoBehaviour, IEnumerator>> Routines = new List<KeyValuePair<MonoBehaviour, IEnumerator>>();
         private bool _started;
 
         // Runs the routine to its first yield, then resumes it once a frame.
-        public Coroutine StartCoroutine(IEnumerator routine)
+        public void StartCoroutine(IEnumerator routine)
         {
             if (routine.MoveNext())
                 Routines.Add(new KeyValuePair<MonoBehaviour, IEnumerator>(this, routine));
-            return new Coroutine();
         }
 
         internal void Awoken()
@@ -313,10 +307,6 @@ namespace UnityEngine
                 if (behaviour._started && !behaviour.destroyed && behaviour.gameObject.activeInHierarchy)
                     behaviour.Call("LateUpdate");
         }
-    }
-
-    public sealed class Coroutine
-    {
     }
 
     // The host's part: one frame of the engine's loop.
@@ -459,8 +449,6 @@ namespace UnityEngine
             Vector3 t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
         }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
     // Bytes r, g, b, a, laid out in that order.
@@ -562,8 +550,7 @@ namespace UnityEngine
     public enum FilterMode
     {
         Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     public enum TextureWrapMode
