@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -108,7 +109,7 @@ namespace BepInEx.Configuration
                 try
                 {
                     value = typeof(T).IsEnum
-                        ? (T)Enum.Parse(typeof(T), text, true)
+                        ? (T)Enum.Parse(typeof(T), Enum.GetNames(typeof(T)).First(n => n.Equals(text, StringComparison.OrdinalIgnoreCase)))
                         : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
                 }
                 catch (Exception)
