@@ -454,6 +454,7 @@ namespace Headshot
         {
             try
             {
+                // A new body is where the models of bodies that are gone get forgotten.
                 HeadshotHandDisplay.CleanUp();
                 StartCoroutine(AttachPistolWhenReady(body));
             }
