@@ -52,12 +52,11 @@ namespace UnityEngine
 
         // Copies the object with its children and components under parent; references between
         // the copied objects point at the copies.
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        public static GameObject Instantiate(GameObject original, Transform parent)
         {
-            GameObject source = original as GameObject ?? (original as Component).gameObject;
             var map = new Dictionary<Object, Object>();
-            GameObject copy = source.CloneTree(map);
-            copy.name = source.name + "(Clone)";
+            GameObject copy = original.CloneTree(map);
+            copy.name = original.name + "(Clone)";
             copy.transform.SetParent(parent, false);
             foreach (Object made in map.Values)
                 if (made is Component component && !(made is Transform))
@@ -66,7 +65,7 @@ namespace UnityEngine
             foreach (Object made in map.Values)
                 if (made is MonoBehaviour behaviour)
                     behaviour.Awoken();
-            return (T)map[original];
+            return copy;
         }
 
         private static IEnumerable<FieldInfo> Fields(Type type)
