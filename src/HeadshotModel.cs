@@ -168,7 +168,9 @@ namespace Headshot
                 {
                     Positions = outPositions.ToArray(),
                     Uvs = outUvs.ToArray(),
-                    Normals = outNormals.ToArray(),
+                    // A file without normal lines gives none, so the mesh recalculates them
+                    // rather than being lit with zero vectors.
+                    Normals = normals.Count > 0 ? outNormals.ToArray() : null,
                     Triangles = triangles.ToArray()
                 };
             }
@@ -508,8 +510,8 @@ namespace Headshot
             }
 
             // Normals are rotated only when there is exactly one per vertex, so they turn together
-            // with the geometry. Parse always fills one entry per output vertex, using a zero
-            // vector where a corner has no normal.
+            // with the geometry. Parse fills one entry per output vertex when the file has normal
+            // lines, using a zero vector where a corner has no normal, and none otherwise.
             if (normals != null && normals.Length == positions.Length)
             {
                 for (int i = 0; i < normals.Length; i++)
@@ -623,7 +625,8 @@ namespace Headshot
             {
                 try
                 {
-                    var normal = new Texture2D(2, 2, TextureFormat.RGBA32, true);
+                    // Linear, so sampling doesn't gamma-convert the stored normal vectors.
+                    var normal = new Texture2D(2, 2, TextureFormat.RGBA32, true, linear: true);
                     if (normal.LoadImage(normalBytes))
                     {
                         normal.name = "texDeadeyePistolNormal";

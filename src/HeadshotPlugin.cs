@@ -478,9 +478,10 @@ namespace Headshot
                     yield break;
                 yield return null;
             }
-            // When the coroutine gets here, body was non-null on its last frame. Nothing clears
-            // body after that check before this line runs.
-            _logger?.LogWarning($"[{PluginName}] the pistol never made it into the hand of '{body.name}'.");
+            // The body can be destroyed during the last frame's wait; like the checks above, a
+            // body that is gone ends the coroutine quietly, as its name can't be read then.
+            if (body != null)
+                _logger?.LogWarning($"[{PluginName}] the pistol never made it into the hand of '{body.name}'.");
         }
 
         private void RegisterItem()

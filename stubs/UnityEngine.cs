@@ -570,7 +570,7 @@ namespace UnityEngine
     {
         private Color32[] _pixels;
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
         {
             Resize(width, height, new Color32[width * height]);
         }

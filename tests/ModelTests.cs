@@ -61,6 +61,8 @@ namespace Headshot.Tests
             Assert.Equal(7, data.Positions.Length);
             Assert.Equal(new Vector2(0.5f, 0.5f), data.Uvs[3]);
             Assert.Equal(Vector3.zero, data.Normals[4]);
+            // Without normal lines there are none, so the mesh recalculates them.
+            Assert.Null(HeadshotModel.ObjReader.Parse(new[] { "v 0 0 0", "v 1 0 0", "v 1 1 0", "f 1 2 3" }).Normals);
 
             Assert.Null(HeadshotModel.ObjReader.Parse(new[] { "v 0 0 0", "v 1 0 0", "v 1 1 0" }));
             FormatException bad = Assert.Throws<FormatException>(() => HeadshotModel.ObjReader.Parse(new[] { "v 0 0 0", "v 0 x 0" }));
