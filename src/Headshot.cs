@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;
-using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
-using HarmonyLib;
-using R2API;
 using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 
 namespace Headshot
 {
@@ -341,12 +336,12 @@ public static class HeadshotHandDisplay
     /// </summary>
     private static ItemIndex _deadeyeIndex = ItemIndex.None;
 
-    private static BepInEx.Logging.ManualLogSource _logger;
+    private static ManualLogSource _logger;
 
     /// <summary>
     /// Sets where the log entries go.
     /// </summary>
-    public static void SetLogger(BepInEx.Logging.ManualLogSource logger)
+    public static void SetLogger(ManualLogSource logger)
     {
         _logger = logger;
     }
