@@ -107,7 +107,7 @@ namespace Headshot
 
             public static ObjMeshData Parse(string[] lines)
             {
-                var corners = new List<Vector3>();
+                var positions = new List<Vector3>();
                 var uvs = new List<Vector2>();
                 var normals = new List<Vector3>();
                 var triangles = new List<int>();
@@ -141,7 +141,7 @@ namespace Headshot
                             // A "v" line needs at least three values. A shorter line throws an
                             // index exception, which EnsureAssets catches and logs. Extra values
                             // on the line are ignored.
-                            corners.Add(new Vector3(ParseFloat(parts[1], line), ParseFloat(parts[2], line), ParseFloat(parts[3], line)));
+                            positions.Add(new Vector3(ParseFloat(parts[1], line), ParseFloat(parts[2], line), ParseFloat(parts[3], line)));
                             break;
                         case "vn":
                             normals.Add(new Vector3(ParseFloat(parts[1], line), ParseFloat(parts[2], line), ParseFloat(parts[3], line)));
@@ -151,7 +151,7 @@ namespace Headshot
                             uvs.Add(new Vector2(ParseFloat(parts[1], line), ParseFloat(parts[2], line)));
                             break;
                         case "f":
-                            AddFace(parts, corners, uvs, normals, vertexMap, outPositions, outUvs, outNormals, triangles, line);
+                            AddFace(parts, positions, uvs, normals, vertexMap, outPositions, outUvs, outNormals, triangles, line);
                             break;
                     }
                 }

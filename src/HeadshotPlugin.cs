@@ -380,7 +380,7 @@ namespace Headshot
             try
             {
                 int count = GetLocalPlayerDeadeyeCount();
-                string eg = null;
+                string firstText = null;
                 // Every builder is refreshed. The first non-null text is kept only for the log
                 // line.
                 foreach (TooltipTextBuilder builder in _tooltipBuilders)
@@ -388,10 +388,10 @@ namespace Headshot
                     string value = builder.Refresh(count);
                     // The first value comes from the English builder, because BuildTooltipBuilders
                     // puts it at index 0.
-                    eg = eg ?? value;
+                    firstText = firstText ?? value;
                 }
-                if (!string.IsNullOrEmpty(eg))
-                    _logger?.LogInfo($"[{PluginName}] tooltip now reads '{eg}' ({count} Deadeye)");
+                if (!string.IsNullOrEmpty(firstText))
+                    _logger?.LogInfo($"[{PluginName}] tooltip now reads '{firstText}' ({count} Deadeye)");
             }
             catch (Exception e)
             {
@@ -659,18 +659,18 @@ namespace Headshot
                 if (stacks <= 0)
                     return;
 
-                bool legacyHeadHit = IsHeadHurtbox(victimHurtbox);
+                bool headHurtboxHit = IsHeadHurtbox(victimHurtbox);
 
                 // The game's own weak-point notion, as Railgunner's scoped shots use it: a hit
                 // within the sniper-target radius of a sniper-target hurtbox, or one the game
                 // flagged as a weak-point hit. Counted only where the detection mode allows it
                 // for this body.
-                bool weakPointHit = !legacyHeadHit
+                bool weakPointHit = !headHurtboxHit
                     && HeadshotDetection.WeakPointsCount(_headDetectionMode, BodyHasHead(victimHurtbox.hurtBoxGroup))
                     && IsWeakPointHit(damageInfo, victimHurtbox, attackerBody);
 
                 HeadshotLogic.HeadHitDecision decision = HeadshotLogic.DecideHeadHit(
-                    playerCaused, legacyHeadHit || weakPointHit, stacks,
+                    playerCaused, headHurtboxHit || weakPointHit, stacks,
                     damageInfo.crit, _applied.IsMarked(damageInfo));
 
                 bool crit = damageInfo.crit;
@@ -721,12 +721,12 @@ namespace Headshot
             // Distance is measured across the line of fire (projected onto the plane
             // perpendicular to the shot direction); with no usable direction, the plain
             // distance is used.
-            Vector3 flatView = attackerBody != null
+            Vector3 lineOfFire = attackerBody != null
                 ? damageInfo.position - attackerBody.aimOrigin
                 : Vector3.zero;
             // Below 0.0001 squared (1 cm), the direction is too short to project onto, so the
             // plain distance is used.
-            bool horizontalView = flatView.sqrMagnitude > 0.0001f;
+            bool hasLineOfFire = lineOfFire.sqrMagnitude > 0.0001f;
 
             HurtBoxGroup group = hurtbox.hurtBoxGroup;
             HurtBox[] hurtboxes = group != null ? group.hurtBoxes : null;
@@ -737,8 +737,8 @@ namespace Headshot
                     if (box == null || !box.isSniperTarget)
                         continue;
                     Vector3 toTarget = damageInfo.position - box.transform.position;
-                    float sqr = (horizontalView
-                        ? Vector3.ProjectOnPlane(toTarget, flatView)
+                    float sqr = (hasLineOfFire
+                        ? Vector3.ProjectOnPlane(toTarget, lineOfFire)
                         : toTarget).sqrMagnitude;
                     if (sqr < closestSqr)
                         closestSqr = sqr;
