@@ -191,7 +191,7 @@ public static class HeadshotDetection
     }
 
     /// <summary>
-    /// Whether a detection accepts a weak point at all: only the extended threshold on a body
+    /// Whether a detection accepts a weak point at all: only StrictOrWeakPoint, on a body
     /// with no declared head. Everything else keeps the strict and legacy decisions unchanged.
     /// </summary>
     public static bool WeakPointsCount(HeadDetectionMode mode, bool bodyHasHead)
@@ -234,7 +234,7 @@ public static class HeadshotDetection
     }
 
     /// <summary>
-    /// Reads the threshold from config text; an unknown word gives the default.
+    /// Reads the detection mode from config text; an unknown word gives the default.
     /// </summary>
     public static HeadDetectionMode ParseMode(string text)
     {
